@@ -13,6 +13,8 @@ namespace MiriMex.Authenticator.Client
 {
     public abstract class CoreService : IDisposable
     {
+        protected const string DefaultApiPrefix = "api";
+
         protected readonly HttpClient _httpClient;
         protected readonly bool _ownsClient;
         protected readonly string _apiPrefix;
@@ -108,7 +110,7 @@ namespace MiriMex.Authenticator.Client
                 ClientDiagnosticsLogger.LogException(
                     ex,
                     methodName: "GetBearerTokenFromHttpContext",
-                    details: "HttpContext not available - this is normal for non-ASP.NET Core scenarios");
+                    additionalContext: "HttpContext not available - this is normal for non-ASP.NET Core scenarios");
                 return null;
             }
         }
@@ -373,7 +375,7 @@ namespace MiriMex.Authenticator.Client
 
                     return new ResponseDetailDTO(
                         $"PELVAVIOAuthenticator returned HTTP {(int)response.StatusCode} {response.ReasonPhrase} with no body.",
-                        isError: true);
+                        isErr: true);
                 }
 
                 // Unwrapping only descends when the envelope property is present; otherwise the
@@ -388,8 +390,7 @@ namespace MiriMex.Authenticator.Client
                 {
                     ClientDiagnosticsLogger.LogSuccess(
                         methodName: nameof(ReadResponseDetailAsync),
-                        details: "Successfully deserialized to ResponseDetailDTO",
-                        correlationId: null);
+                        message: "Successfully deserialized to ResponseDetailDTO");
                 }
 
                 return answer;
@@ -413,7 +414,7 @@ namespace MiriMex.Authenticator.Client
         }
 
         private static ResponseDetailDTO FailureDetail(AuthenticatorClientException ex)
-            => new(ex.Message, isError: true);
+            => new(ex.Message, isErr: true);
 
         /// <summary>
         /// Read an endpoint that answers with a single JSON object of type <typeparamref name="T"/>.
@@ -441,8 +442,7 @@ namespace MiriMex.Authenticator.Client
                 {
                     ClientDiagnosticsLogger.LogSuccess(
                         methodName: nameof(ReadBodyAsync),
-                        details: "Successfully deserialized to " + typeof(T).Name,
-                        correlationId: null);
+                        message: "Successfully deserialized to " + typeof(T).Name);
                 }
 
                 return result;
@@ -516,8 +516,7 @@ namespace MiriMex.Authenticator.Client
                 {
                     ClientDiagnosticsLogger.LogSuccess(
                         methodName: nameof(ReadCollectionAsync),
-                        details: $"Successfully deserialized to List<{typeof(T).Name}> with {result.Count} items",
-                        correlationId: null);
+                        message: $"Successfully deserialized to List<{typeof(T).Name}> with {result.Count} items");
                 }
 
                 return result;
@@ -578,8 +577,7 @@ namespace MiriMex.Authenticator.Client
                     {
                         ClientDiagnosticsLogger.LogSuccess(
                             methodName: nameof(ReadTupleAsync),
-                            details: "Successfully deserialized tuple " + typeof(T1).Name + ", " + typeof(T2).Name,
-                            correlationId: null);
+                            message: "Successfully deserialized tuple " + typeof(T1).Name + ", " + typeof(T2).Name);
                     }
 
                     return (item1, item2);
@@ -790,7 +788,7 @@ namespace MiriMex.Authenticator.Client
 
         protected string WithExternalKey(string route)
             => string.IsNullOrWhiteSpace(_externalKey)
-                ? route + (route.Contains('?') ? "&key=" : "?key=")
+                ? route
                 : route + (route.Contains('?') ? "&key=" : "?key=") + Uri.EscapeDataString(_externalKey);
     }
 }

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using TalviLix.Models.User;
-using TalviLix.Models.General;
 using MelviLin.Models;
-using static MelviLin.Models.User;
 using MelviLin.Results;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using TalviLix.Models.ContextGeneral;
 using TalviLix.Models.User;
+using MelviLin.Models.User;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -8,7 +8,11 @@ namespace MiriMex.Authenticator.Client;
 /// </summary>
 public interface IThirdPartyService
 {
-    Task<(ThirdPartyResolveResult Result, ResponseDetailDTO Response)> Resolve(
+    /// <summary>
+    /// Sends a third-party resolve request. Returns (null, error) when the request is
+    /// rejected or the response body comes back empty.
+    /// </summary>
+    Task<(ThirdPartyResolveResult? Result, ResponseDetailDTO? Error)> Resolve(
         ThirdPartyResolveRequest request,
         CancellationToken cancellationToken = default);
 }

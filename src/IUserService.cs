@@ -13,16 +13,16 @@ namespace MiriMex.Authenticator.Client
     /// </summary>
     public interface IUserService
     {
-        Task<(PreAuthenticateResponse, ResponseDetailDTO)> PreAuthenticate(PreAuthenticateRequest model, UserDTO currentUser, CancellationToken cancellationToken = default);
+        Task<(PreAuthenticateResponse? preAuthenticateResponse, ResponseDetailDTO? response)> PreAuthenticate(PreAuthenticateRequest model, UserDTO currentUser, CancellationToken cancellationToken = default);
         Task<Result<PreAuthenticateResponse>> PreAuthenticateResult(PreAuthenticateRequest model, UserDTO currentUser, CancellationToken cancellationToken = default);
-        Task<(AuthenticateResponse, ResponseDetailDTO)> Authenticate(AuthenticateRequest model, CancellationToken cancellationToken = default);
+        Task<(AuthenticateResponse? authenticateResponse, ResponseDetailDTO? response)> Authenticate(AuthenticateRequest model, CancellationToken cancellationToken = default);
         Task<Result<AuthenticateResponse>> AuthenticateResult(AuthenticateRequest model, CancellationToken cancellationToken = default);
         /// <summary>
         /// The caller supplies the IP address, install id and JWT lifetime in minutes that the
         /// refreshed token is issued with.
         /// </summary>
         Task<Result<AuthenticateResponse>> RefreshToken(string refreshToken, string ipAddress, string installId, int validJwtMinutes, CancellationToken cancellationToken = default);
-        Task<(AuthenticateResponse, ResponseDetailDTO)> SignUp(SignUpRequest model, CancellationToken cancellationToken = default);
+        Task<(AuthenticateResponse? authenticateResponse, ResponseDetailDTO? response)> SignUp(SignUpRequest model, CancellationToken cancellationToken = default);
         Task<IEnumerable<FullUserDTO>> GetAllUsers(UserDTO currentUser, int unitId, CancellationToken cancellationToken = default);
         Task<IEnumerable<KeyValue>> GetUsersSimpledList(int unitId, CancellationToken cancellationToken = default);
         Task<IEnumerable<KeyValue>> GetUsersFullNameList(int unitId, CancellationToken cancellationToken = default);
@@ -67,7 +67,7 @@ namespace MiriMex.Authenticator.Client
         /// username and cif, and the second adds the pin.
         /// </summary>
         Task<ResponseDetailDTO> StartPinLoginAsync(string emailOrUsername, string cif, CancellationToken cancellationToken = default);
-        Task<(AuthenticateResponse, ResponseDetailDTO)> LoginPinAsync(string emailOrUsername, string cif, string pin, CancellationToken cancellationToken = default);
+        Task<(AuthenticateResponse? authenticateResponse, ResponseDetailDTO? response)> LoginPinAsync(string emailOrUsername, string cif, string pin, CancellationToken cancellationToken = default);
         Task<Result> StartPinLoginAsyncResult(string emailOrUsername, string cif, CancellationToken cancellationToken = default);
         Task<Result<AuthenticateResponse>> LoginPinAsyncResult(string emailOrUsername, string cif, string pin, CancellationToken cancellationToken = default);
         /// <summary>

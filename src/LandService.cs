@@ -7,22 +7,6 @@ using MelviLin.Models;
 using MiriMex.Authenticator.Client.Lands;
 
 /// <summary>
-/// Client for the land routes; lookups return null on 404, while mutations report failure through a
-/// ResponseDetailDTO rather than throwing.
-/// </summary>
-public interface ILandService
-{
-    Task<IEnumerable<LandDTO>> GetLands(CancellationToken cancellationToken = default);
-    Task<LandDTO?> GetLandById(int id, CancellationToken cancellationToken = default);
-    Task<LandDTO?> GetLandByCadastralNumber(string cadastralNumber, CancellationToken cancellationToken = default);
-    Task<IEnumerable<LandUseCategoryDTO>> GetLandUseCategories(CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> AddLand(LandDTO land, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> EditLand(int id, LandDTO land, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> SoftDeleteLand(int id, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> SetLandOwners(SetLandOwnersRequest request, CancellationToken cancellationToken = default);
-}
-
-/// <summary>
 /// All HTTP plumbing (base address, auth header, external key, route prefix, body reading) comes
 /// from CoreService; this class only picks verbs and routes.
 /// </summary>

@@ -9,14 +9,6 @@ using MelviLin.Models;
 /// <summary>
 /// Client for the paper routes and for linking a paper to a person.
 /// </summary>
-public interface IPaperService
-{
-    Task<PaperDTO?> GetPaperById(int id, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> AddPaper(PaperDTO paperDto, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> EditPaper(int id, PaperDTO paperDto, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> AddPersonPaper(int personId, int paperId, CancellationToken cancellationToken = default);
-}
-
 public sealed class PaperService : CoreService, IPaperService
 {
     public PaperService(string baseUrl, string? bearerToken = null, string? externalKey = null,

@@ -5,25 +5,13 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using TalviLix.Models.ContextGeneral;
 using TalviLix.Models.User;
+using MelviLin.Models.User;
 using MelviLin.Models;
 
 /// <summary>
 /// Client for person routes; several methods take currentUser or unitId, but the shown requests
 /// never send them.
 /// </summary>
-public interface IPersonService
-{
-    Task<IEnumerable<PersonDTO>> GetAllPersons(UserDTO currentUser, int? unitId, CancellationToken cancellationToken = default);
-    Task<PersonDTO?> GetPersonById(int id, UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<PersonDTO?> GetPersonByCnp(string cnp, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> AddPerson(PersonDTO personDto, UserDTO currentUser, int unitId, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> AddPerson(PersonDTO personDto, UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> EditPerson(int id, PersonDTO personDto, UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> DeletePerson(int id, UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> SoftDeletePerson(int id, UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<ResponseDetailDTO> SyncPersonAddresses(int personId, List<AddressDTO> addresses, UserDTO currentUser, CancellationToken cancellationToken = default);
-}
-
 public sealed class PersonService : CoreService, IPersonService
 {
     public PersonService(string baseUrl, string? bearerToken = null, string? externalKey = null,

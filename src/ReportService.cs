@@ -5,20 +5,11 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using TalviLix.Models.ContextGeneral;
 using TalviLix.Models.User;
+using MelviLin.Models.User;
 
 /// <summary>
 /// Client for report routes; the mutating calls return a plain bool instead of a ResponseDetailDTO.
 /// </summary>
-public interface IReportService
-{
-    Task<IEnumerable<AuthReportReport>> GetReports(UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<AuthReportReport?> GetReport(int reportId, CancellationToken cancellationToken = default);
-    Task<bool> AddReport(AuthReportReport report, UserDTO currentUser, CancellationToken cancellationToken = default);
-    Task<bool> EditReport(AuthReportReport report, CancellationToken cancellationToken = default);
-    Task<bool> DeleteReport(int reportId, CancellationToken cancellationToken = default);
-    Task<IEnumerable<AuthReportReport>> GetReportPermision(UserDTO currentUser, CancellationToken cancellationToken = default);
-}
-
 public sealed class ReportService : CoreService, IReportService
 {
     public ReportService(string baseUrl, string? bearerToken = null, string? externalKey = null,

@@ -8,12 +8,6 @@ using MiriMex.Authenticator.Client.Contracts;
 /// Client for the external tax module; both calls return the raw status and body rather than typed
 /// data, and never throw on an error status.
 /// </summary>
-public interface ITaxModuleService
-{
-    Task<TaxModuleRawResponse> SearchTaxModulePayerAsync(int unitId, string cnp, bool concatTaxName, CancellationToken cancellationToken = default);
-    Task<TaxModuleRawResponse> GetTaxModulePayerDeclarationsAsync(int unitId, string cnp, CancellationToken cancellationToken = default);
-}
-
 public sealed class TaxModuleService : CoreService, ITaxModuleService
 {
     public TaxModuleService(string baseUrl, string? bearerToken = null, string? externalKey = null,

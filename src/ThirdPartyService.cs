@@ -8,16 +8,6 @@ using MelviLin.Models;
 /// Resolves a third party to matching persons and bank accounts and turns server errors into
 /// readable messages.
 /// </summary>
-public interface IThirdPartyService
-{
-    /// <summary>
-    /// Sends a third-party resolve request. Returns (null, error) when the request is
-    /// rejected or the response body comes back empty.
-    /// </summary>
-    Task<(ThirdPartyResolveResult? Result, ResponseDetailDTO? Error)> Resolve(ThirdPartyResolveRequest request,
-        CancellationToken cancellationToken = default);
-}
-
 public sealed class ThirdPartyService : CoreService, IThirdPartyService
 {
     public ThirdPartyService(string baseUrl, string? bearerToken = null, string? externalKey = null,

@@ -3,13 +3,8 @@ using System.Reflection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using MiriMex.Authenticator.Client.Accounts;
-using MiriMex.Authenticator.Client.Companies;
 using MiriMex.Authenticator.Client.Diagnostics;
 using MiriMex.Authenticator.Client.Lands;
-using MiriMex.Authenticator.Client.Persons;
-using MiriMex.Authenticator.Client.Reports;
-using MiriMex.Authenticator.Client.ThirdParties;
 
 namespace MiriMex.Authenticator.Client.DependencyInjection;
 
