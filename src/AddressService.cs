@@ -10,13 +10,13 @@ namespace MiriMex.Authenticator.Client;
 /// </summary>
 public sealed class AddressService : CoreService, IAddressService
 {
-    public AddressService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public AddressService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix)
     {
     }
 
     /// <summary>Form that reuses an existing <see cref="HttpClient"/>.</summary>
-    public AddressService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public AddressService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey)
     {
     }

@@ -9,13 +9,13 @@ namespace MiriMex.Authenticator.Client;
 /// </summary>
 public sealed class AuthenticationService : CoreService, IAuthenticationService
 {
-    public AuthenticationService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public AuthenticationService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix)
     {
     }
 
     /// <summary>Form that reuses an existing <see cref="HttpClient"/>.</summary>
-    public AuthenticationService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public AuthenticationService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey)
     {
     }

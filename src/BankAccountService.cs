@@ -9,13 +9,13 @@ namespace MiriMex.Authenticator.Client;
 /// </summary>
 public sealed class BankAccountService : CoreService, IBankAccountService
 {
-    public BankAccountService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public BankAccountService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix)
     {
     }
 
     /// <summary>Form that reuses an existing <see cref="HttpClient"/>.</summary>
-    public BankAccountService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public BankAccountService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey)
     {
     }

@@ -7,13 +7,13 @@ namespace MiriMex.Authenticator.Client;
 /// </summary>
 public sealed class BankService : CoreService, IBankService
 {
-    public BankService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public BankService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix)
     {
     }
 
     /// <summary>Form that reuses an existing <see cref="HttpClient"/>.</summary>
-    public BankService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public BankService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey)
     {
     }

@@ -405,7 +405,7 @@ internal static class ClientDiagnosticsLogger
         {
             // Values under sensitive keys are masked.
             string valueStr = SensitiveDataRedactor.IsSensitive(kvp.Key)
-                ? "***"
+                ? SensitiveDataRedactor.Mask
                 : kvp.Value as string ?? JsonSerializer.Serialize(kvp.Value);
             // Non-string values are serialized to JSON, so null shows as "null" and a number shows
             // as its digits.

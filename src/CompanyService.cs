@@ -11,11 +11,11 @@ namespace MiriMex.Authenticator.Client;
 public sealed class CompanyService : CoreService, ICompanyService
 {
     /// <summary>Creates a client that owns its <see cref="HttpClient"/> against <paramref name="baseUrl"/>.</summary>
-    public CompanyService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public CompanyService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix) { }
 
     /// <summary>Creates a client over a shared, pre-configured <paramref name="httpClient"/> (its owner keeps ownership).</summary>
-    public CompanyService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public CompanyService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey) { }
 
     /// <inheritdoc/>

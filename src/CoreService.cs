@@ -27,12 +27,12 @@ namespace MiriMex.Authenticator.Client
             ReferenceHandler = ReferenceHandler.IgnoreCycles
         };
 
-        protected CoreService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+        protected CoreService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
             : this(CreateHttpClient(baseUrl, bearerToken), apiPrefix, externalKey, ownsClient: true)
         {
         }
 
-        protected CoreService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+        protected CoreService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
             : this(httpClient, apiPrefix, externalKey, ownsClient: false)
         {
         }
@@ -144,7 +144,7 @@ namespace MiriMex.Authenticator.Client
                 // An incoming request's correlation id is reused so one id follows the call across
                 // services; outside a request a fresh 32-digit hex id without dashes is made.
                 var correlationId = GetCorrelationIdFromHttpContext() ?? Guid.NewGuid().ToString("N");
-                request.Headers.TryAddWithoutValidation("X-Correlation-Id", correlationId);
+                request.Headers.TryAddWithoutValidation(AuthenticatorApi.CorrelationIdHeader, correlationId);
 
                 // A relative route is resolved against the base address only for logging; the
                 // request itself still carries the relative route.
@@ -232,9 +232,9 @@ namespace MiriMex.Authenticator.Client
         private static void CheckServerContract(HttpResponseMessage response, CallInfo info)
         {
             // Only the first value of each header is kept; a missing header leaves the field null.
-            info.ServerVersion = response.Headers.TryGetValues("X-PELVAVIOAuthenticator-Version", out var version)
+            info.ServerVersion = response.Headers.TryGetValues(AuthenticatorApi.ServerVersionHeader, out var version)
                 ? version.FirstOrDefault() : null;
-            info.ServerApiLevel = response.Headers.TryGetValues("X-PELVAVIOAuthenticator-Api-Level", out var level)
+            info.ServerApiLevel = response.Headers.TryGetValues(AuthenticatorApi.ApiLevelHeader, out var level)
                 ? level.FirstOrDefault() : null;
 
             // The warning key is the scheme, host and port, so each server is warned about at most
@@ -247,20 +247,20 @@ namespace MiriMex.Authenticator.Client
             if (info.ServerApiLevel is null)
             {
                 ClientDiagnosticsLogger.WarnOnce("contract:" + serverName,
-                    $"PELVAVIOAuthenticator at {serverName} did not send X-PELVAVIOAuthenticator-Api-Level: it is older than this client " +
-                    $"(client {AuthenticatorApi.ClientVersion} needs api level 4). " +
+                    $"PELVAVIOAuthenticator at {serverName} did not send {AuthenticatorApi.ApiLevelHeader}: it is older than this client " +
+                    $"(client {AuthenticatorApi.ClientVersion} needs api level {AuthenticatorApi.RequiredApiLevel}). " +
                     "Some endpoints may be missing (404). Update and rebuild PELVAVIOAuthenticator.");
                 return;
             }
 
             // A level that does not parse as an integer is recorded but not warned about; only a
             // parsed level below 4 is.
-            if (int.TryParse(info.ServerApiLevel, out var serverLevel) && serverLevel < 4)
+            if (int.TryParse(info.ServerApiLevel, out var serverLevel) && serverLevel < AuthenticatorApi.RequiredApiLevel)
             {
                 var key = "contract:" + serverName;
                 ClientDiagnosticsLogger.WarnOnce(key,
                     $"PELVAVIOAuthenticator at {serverName} is api level {serverLevel} (version {info.ServerVersion ?? "?"}) but client " +
-                    $"{AuthenticatorApi.ClientVersion} needs api level 4. " +
+                    $"{AuthenticatorApi.ClientVersion} needs api level {AuthenticatorApi.RequiredApiLevel}. " +
                     "Update and rebuild PELVAVIOAuthenticator.");
             }
         }
@@ -274,7 +274,7 @@ namespace MiriMex.Authenticator.Client
             var context = accessor.HttpContext;
             if (context == null) return null;
 
-            var headerValue = context.Request.Headers["X-Correlation-Id"].ToString();
+            var headerValue = context.Request.Headers[AuthenticatorApi.CorrelationIdHeader].ToString();
             // Without an incoming X-Correlation-Id header, the request's TraceIdentifier is used,
             // so the outgoing id still ties back to the incoming request.
             return string.IsNullOrWhiteSpace(headerValue) ? context.TraceIdentifier : headerValue;

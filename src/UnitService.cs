@@ -19,10 +19,10 @@ public sealed class UnitService : CoreService, IUnitService
     /// The argument order differs from the HttpClient overload: here externalKey comes before
     /// apiPrefix, there after it. Use named arguments when passing both.
     /// </summary>
-    public UnitService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public UnitService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix) { }
 
-    public UnitService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public UnitService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey) { }
 
     public async Task<IEnumerable<UnitNameDTO>> GetAllUnitsNames(UserDTO currentUser, CancellationToken cancellationToken = default)
@@ -141,12 +141,12 @@ public sealed class UnitService : CoreService, IUnitService
     /// <param name="variant">
     /// The logo variant. Null or blank means <c>Default</c>.
     /// </param>
-    public async Task<UnitLogoResult?> GetUnitLogo(string uniqueIdentifier, string? variant = "Default", CancellationToken cancellationToken = default)
+    public async Task<UnitLogoResult?> GetUnitLogo(string uniqueIdentifier, string? variant = UnitLogoVariants.Default, CancellationToken cancellationToken = default)
     {
         // Blank or null becomes "Default", so the query never carries an empty variant. The
         // Variant reported in the result is the one actually sent.
         if (string.IsNullOrWhiteSpace(variant))
-            variant = "Default";
+            variant = UnitLogoVariants.Default;
 
         // The query string is built into the route text itself, and both the identifier and the
         // variant are escaped. For example a variant of "dark mode" is sent as "dark%20mode".

@@ -18,10 +18,10 @@ namespace MiriMex.Authenticator.Client;
 /// </summary>
 public sealed class UserService : CoreService, IUserService
 {
-    public UserService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = "api")
+    public UserService(string baseUrl, string? bearerToken = null, string? externalKey = null, string apiPrefix = DefaultApiPrefix)
         : base(baseUrl, bearerToken, externalKey, apiPrefix) { }
 
-    public UserService(HttpClient httpClient, string apiPrefix = "api", string? externalKey = null)
+    public UserService(HttpClient httpClient, string apiPrefix = DefaultApiPrefix, string? externalKey = null)
         : base(httpClient, apiPrefix, externalKey) { }
 
     /// <summary>

@@ -9,5 +9,5 @@ public class UnitLogoResult
 {
     public byte[] Content { get; set; } = [];
     public string ContentType { get; set; } = "application/octet-stream";
-    public string Variant { get; set; } = "Default";
+    public string Variant { get; set; } = UnitLogoVariants.Default;
 }

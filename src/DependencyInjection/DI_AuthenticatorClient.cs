@@ -94,7 +94,7 @@ public static class DI_AuthenticatorClient
         if (!string.IsNullOrWhiteSpace(sourceApp))
         {
             // The header is skipped entirely when no source name could be resolved.
-            client.DefaultRequestHeaders.TryAddWithoutValidation("X-PELVAVIO-Source", sourceApp);
+            client.DefaultRequestHeaders.TryAddWithoutValidation(AuthenticatorApi.SourceHeader, sourceApp);
         }
 
         // With no bearer token, requests go out without an Authorization header.

@@ -109,7 +109,7 @@ public static class SensitiveDataRedactor
     {
         return string.IsNullOrEmpty(url)
             ? "unknown URL"
-            : QueryKeyRegex.Replace(url, "$1***");
+            : QueryKeyRegex.Replace(url, "$1" + Mask);
     }
 
     private static void RedactNode(JsonNode? node)
