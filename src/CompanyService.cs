@@ -98,12 +98,12 @@ public sealed class CompanyService : CoreService, ICompanyService
     /// <inheritdoc/>
     public async Task<ResponseDetailDTO> AddCompany(CompanyDTO companyDto, CancellationToken cancellationToken = default)
     {
-        HttpResponseMessage response = await SendAsync(HttpMethod.Post, Route("Company", $"{nameof(AddCompany)}"),
+        HttpResponseMessage response = await SendAsync(HttpMethod.Post, Route("Company", nameof(AddCompany)),
             body: companyDto, cancellationToken: cancellationToken);
         // ThrowIfFailedAsync is not called here, so failures come back through the returned
         // detail. When that detail is null, a generic "Request failed" result with its flag set to
         // true is returned instead.
-        return (await ReadResponseDetailAsync(response, cancellationToken))
+        return await ReadResponseDetailAsync(response, cancellationToken)
             ?? new ResponseDetailDTO("Request failed", true);
     }
 }

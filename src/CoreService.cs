@@ -257,8 +257,7 @@ namespace MiriMex.Authenticator.Client
             // parsed level below 4 is.
             if (int.TryParse(info.ServerApiLevel, out var serverLevel) && serverLevel < AuthenticatorApi.RequiredApiLevel)
             {
-                var key = "contract:" + serverName;
-                ClientDiagnosticsLogger.WarnOnce(key,
+                ClientDiagnosticsLogger.WarnOnce("contract:" + serverName,
                     $"PELVAVIOAuthenticator at {serverName} is api level {serverLevel} (version {info.ServerVersion ?? "?"}) but client " +
                     $"{AuthenticatorApi.ClientVersion} needs api level {AuthenticatorApi.RequiredApiLevel}. " +
                     "Update and rebuild PELVAVIOAuthenticator.");

@@ -1,5 +1,6 @@
 using TalviLix.Models.ContextGeneral;
 using TalviLix.Models.User;
+using MelviLin.Models;
 using MelviLin.Models.User;
 
 namespace MiriMex.Authenticator.Client
@@ -17,15 +18,15 @@ namespace MiriMex.Authenticator.Client
         /// <summary>
         /// The language id is passed through with the request alongside the current user.
         /// </summary>
-        Task<IEnumerable<TalviLix.Models.ContextGeneral.UnitDTO>> GetAllUnits(UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
-        Task<TalviLix.Models.ContextGeneral.UnitDTO> GetUnitById(int id, UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
-        Task<MelviLin.Models.ResponseDetailDTO> AddUnit(TalviLix.Models.ContextGeneral.UnitDTO unitDto, UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
-        Task<MelviLin.Models.ResponseDetailDTO> EditUnit(int id, TalviLix.Models.ContextGeneral.UnitDTO unitDto, UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
-        Task<MelviLin.Models.ResponseDetailDTO> DisableUnit(int id, UserDTO currentUser, CancellationToken cancellationToken = default);
+        Task<IEnumerable<UnitDTO>> GetAllUnits(UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
+        Task<UnitDTO> GetUnitById(int id, UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
+        Task<ResponseDetailDTO> AddUnit(UnitDTO unitDto, UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
+        Task<ResponseDetailDTO> EditUnit(int id, UnitDTO unitDto, UserDTO currentUser, int languageId, CancellationToken cancellationToken = default);
+        Task<ResponseDetailDTO> DisableUnit(int id, UserDTO currentUser, CancellationToken cancellationToken = default);
         /// <summary>
         /// Looks a unit up by its string key instead of its numeric id, without a current user.
         /// </summary>
-        Task<TalviLix.Models.ContextGeneral.UnitDTO> GetUnitByUniqueIdentifier(string uniqueIdentifier, CancellationToken cancellationToken = default);
+        Task<UnitDTO> GetUnitByUniqueIdentifier(string uniqueIdentifier, CancellationToken cancellationToken = default);
         Task<UnitDetailsDTO> GetUnitDetailsByUnitKey(string uniqueIdentifier, CancellationToken cancellationToken = default);
         Task<List<UnitLocalityDTO>> GetUnitLocalitiesByUnitKey(string uniqueIdentifier, CancellationToken cancellationToken = default);
         /// <summary>
@@ -37,6 +38,6 @@ namespace MiriMex.Authenticator.Client
         /// Takes the unit id and a list of addresses for that unit; the result comes back as a
         /// response detail rather than an exception-free boolean.
         /// </summary>
-        Task<MelviLin.Models.ResponseDetailDTO> SyncUnitAddresses(int id, List<AddressDTO> addresses, UserDTO currentUser, CancellationToken cancellationToken = default);
+        Task<ResponseDetailDTO> SyncUnitAddresses(int id, List<AddressDTO> addresses, UserDTO currentUser, CancellationToken cancellationToken = default);
     }
 }

@@ -127,10 +127,7 @@ public sealed class UnitService : CoreService, IUnitService
 
         // The collection is read only after the 404 check, so null here means "not found" and an
         // empty list means "no localities".
-        var items = await ReadCollectionAsync<UnitLocalityDTO>(response, cancellationToken);
-        // ToList materialises the sequence once; the ?. keeps a null read result as null instead
-        // of throwing.
-        return items?.ToList();
+        return await ReadCollectionAsync<UnitLocalityDTO>(response, cancellationToken);
     }
 
     /// <summary>
@@ -184,7 +181,7 @@ public sealed class UnitService : CoreService, IUnitService
     /// <summary>
     /// <c>PUT /api/Unit/{id}/addresses</c> - replace the unit's addresses.
     /// </summary>
-    public async Task<ResponseDetailDTO> SyncUnitAddresses(int id, List<TalviLix.Models.ContextGeneral.AddressDTO> addresses, UserDTO currentUser, CancellationToken cancellationToken = default)
+    public async Task<ResponseDetailDTO> SyncUnitAddresses(int id, List<AddressDTO> addresses, UserDTO currentUser, CancellationToken cancellationToken = default)
     {
         // The whole list is the body of a PUT, so the request carries the complete set of
         // addresses and not a change to apply.

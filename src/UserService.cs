@@ -34,7 +34,7 @@ public sealed class UserService : CoreService, IUserService
     }
 
     /// <inheritdoc />
-    public async Task<MelviLin.Results.Result<PreAuthenticateResponse>> PreAuthenticateResult(PreAuthenticateRequest model, UserDTO currentUser, CancellationToken cancellationToken = default)
+    public async Task<Result<PreAuthenticateResponse>> PreAuthenticateResult(PreAuthenticateRequest model, UserDTO currentUser, CancellationToken cancellationToken = default)
     {
         using var response = await SendAsync(HttpMethod.Post, Route("Users", "preauthenticate/result"), model, cancellationToken);
         // The body is read while the response is still open; the using releases the response when
@@ -52,7 +52,7 @@ public sealed class UserService : CoreService, IUserService
     }
 
     /// <inheritdoc />
-    public async Task<MelviLin.Results.Result<AuthenticateResponse>> AuthenticateResult(AuthenticateRequest model, CancellationToken cancellationToken = default)
+    public async Task<Result<AuthenticateResponse>> AuthenticateResult(AuthenticateRequest model, CancellationToken cancellationToken = default)
     {
         using var response = await SendAsync(HttpMethod.Post, Route("Users", "authenticate/result"), model, cancellationToken);
         var authenticateResponse = await ReadBodyAsync<AuthenticateResponse>(response, cancellationToken);
@@ -60,7 +60,7 @@ public sealed class UserService : CoreService, IUserService
     }
 
     /// <inheritdoc />
-    public async Task<MelviLin.Results.Result<AuthenticateResponse>> RefreshToken(string refreshToken, string ipAddress, string installId, int validJwtMinutes, CancellationToken cancellationToken = default)
+    public async Task<Result<AuthenticateResponse>> RefreshToken(string refreshToken, string ipAddress, string installId, int validJwtMinutes, CancellationToken cancellationToken = default)
     {
         // ipAddress is accepted but is not part of the RefreshRequest. Only the token, installId
         // and validJwtMinutes are sent.
@@ -197,7 +197,7 @@ public sealed class UserService : CoreService, IUserService
         var language = await GetUserLanguageAsync(userId, new UserDTO(), cancellationToken);
         // The language is never null here, so the result is the Id of whatever came back,
         // including a default LanguageDTO when the body was empty.
-        return language?.Id ?? 0;
+        return language.Id;
     }
 
     public async Task<string> GenerateChangePasswordCode(string email, CancellationToken cancellationToken = default)
@@ -243,7 +243,7 @@ public sealed class UserService : CoreService, IUserService
     }
 
     /// <inheritdoc />
-    public async Task<MelviLin.Results.Result> StartPinLoginAsyncResult(string emailOrUsername, string cif, CancellationToken cancellationToken = default)
+    public async Task<Result> StartPinLoginAsyncResult(string emailOrUsername, string cif, CancellationToken cancellationToken = default)
     {
         using var response = await SendAsync(HttpMethod.Post, Route("Users", "StartPinLogin/result"), new StartPinLoginDTO(emailOrUsername, cif), cancellationToken);
         // Only the response is passed on. No body is parsed, so the result reflects the status
@@ -252,7 +252,7 @@ public sealed class UserService : CoreService, IUserService
     }
 
     /// <inheritdoc />
-    public async Task<MelviLin.Results.Result<AuthenticateResponse>> LoginPinAsyncResult(string emailOrUsername, string cif, string pin, CancellationToken cancellationToken = default)
+    public async Task<Result<AuthenticateResponse>> LoginPinAsyncResult(string emailOrUsername, string cif, string pin, CancellationToken cancellationToken = default)
     {
         using var response = await SendAsync(HttpMethod.Post, Route("Users", "LoginPin/result"), new PinLoginDTO(emailOrUsername, cif, pin), cancellationToken);
         var authenticateResponse = await ReadBodyAsync<AuthenticateResponse>(response, cancellationToken);
@@ -260,7 +260,7 @@ public sealed class UserService : CoreService, IUserService
     }
 
     /// <inheritdoc />
-    public async Task<MelviLin.Results.Result> UserWithEmailOrUsernameExists(string emailOrUsername, string cif, CancellationToken cancellationToken = default)
+    public async Task<Result> UserWithEmailOrUsernameExists(string emailOrUsername, string cif, CancellationToken cancellationToken = default)
     {
         // Both values are escaped because each one fills its own path segment; an "@" or "/" in
         // the email would otherwise change the route.
